@@ -45,8 +45,25 @@ namespace AppCoreSpace
         List<DeviceInfo> GetDeviceList();
     }
 
-    public partial class AppCore : IDisposable
+    public partial class AppCore : AppCoreBase, IAppCore, IDisposable
     {
+        public unsafe AppCore()
+        {
+            uPnPDiscoveredEventDelegate = UPnPDiscovered;
+            uPnPUndiscoveredEventDelegate = UPnPUndiscovered;
+            var manager = NativeModule.GetUPnPManagerInstance();
+            lock (manager) manager.Callbacks.Add(Callbacks);
+        }
+
+        // The manager calls back through these function pointers.
+        private (IntPtr Discovered, IntPtr Undiscovered) Callbacks =>
+            (Marshal.GetFunctionPointerForDelegate(uPnPDiscoveredEventDelegate), Marshal.GetFunctionPointerForDelegate(uPnPUndiscoveredEventDelegate));
+
+        ~AppCore()
+        {
+            Dispose(false);
+        }
+
         public delegate void DiscoveryEventHandler(DiscoveryEventArgs e);
 
         /// <summary>
@@ -76,6 +93,7 @@ namespace AppCoreSpace
             var ev = UPnPDeviceDiscovered;
             if (ev != null)
                 ev(e);
+            AppCoreBase.raise_UPnPDeviceDiscovered(e);
         }
 
         private unsafe void UPnPUndiscovered(TVInfo* info)
@@ -85,6 +103,33 @@ namespace AppCoreSpace
             var ev = UPnPDeviceUndiscovered;
             if (ev != null)
                 ev(e);
+            AppCoreBase.raise_UPnPDeviceUndiscovered(e);
+        }
+
+        public override void StartUPnPDeviceDiscovery()
+        {
+            NativeModule.StartUPnPDiscovery(NativeModule.GetUPnPManagerInstance());
+        }
+
+        public override void StopUPnPDeviceDiscovery()
+        {
+            NativeModule.StopUPnPDiscovery(NativeModule.GetUPnPManagerInstance());
+        }
+
+        // The copy is taken and read under the manager's lock, so expiry frees no record meanwhile.
+        public override unsafe List<DeviceInfo> GetDeviceList()
+        {
+            var manager = NativeModule.GetUPnPManagerInstance();
+            var devices = new List<DeviceInfo>();
+            IntPtrLinkedList copy;
+            lock (manager)
+            {
+                IntPtrLinkedList.CopyConstruct(&copy, manager.List);
+                for (uint i = 0; i < NativeModule.Count(&copy); i++)
+                    devices.Add(AppCoreHelpers.TVInfoToDeviceInfo((TVInfo*)NativeModule.Items(&copy)[i]));
+            }
+            IntPtrLinkedList.Destroy(&copy);
+            return devices;
         }
 
         public unsafe void RefreshUPnPDiscovery()
@@ -108,6 +153,20 @@ namespace AppCoreSpace
             var ev = UPnPDeviceUndiscovered;
             if (ev != null)
                 ev(e);
+        }
+
+        private void DestroyManaged()
+        {
+            FinalizeNative();
+            uPnPDiscoveredEventDelegate = null;
+            uPnPUndiscoveredEventDelegate = null;
+        }
+
+        private void FinalizeNative()
+        {
+            var manager = NativeModule.GetUPnPManagerInstance();
+            NativeModule.StopUPnPDiscovery(manager);
+            lock (manager) manager.Callbacks.Remove(Callbacks);
         }
 
         #region IDisposable Members

@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+namespace AppCoreSpace
+{
+    /// <summary>The native TV record, opaque; NativeModule.WriteRecord fills it.</summary>
+    [StructLayout(LayoutKind.Sequential, Size = 676)]
+    [System.Runtime.CompilerServices.UnsafeValueType]
+    [System.Runtime.CompilerServices.NativeCppClass]
+    public struct TVInfo
+    {
+    }
+}
