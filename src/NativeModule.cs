@@ -131,7 +131,7 @@ internal static unsafe class NativeModule
         *(int*)(tv + 652) = Number("SupportFunction");
         *(int*)(tv + 656) = Number("ModelYear");
         *(int*)(tv + 660) = Number("DeviceType");
-        PutString(tv, 668, 6, Text("BluetoothMAC"));
+        PutString(tv, 664, 6, Text("BluetoothMAC"));
         return (IntPtr)tv;
     }
 

@@ -29,7 +29,9 @@ namespace AppCoreSpace
         public string UPnPType;
         public int Port;
         public int Type;
+        [MarshalAs(UnmanagedType.U1)]
         public bool TTX;
+        [MarshalAs(UnmanagedType.U1)]
         public bool MHP;
         public int SupportFunction;
         public int ModelYear;

@@ -81,15 +81,15 @@ namespace AppCoreSpace
   {
     /// <summary>
     /// Copies a native TV record into a managed DeviceInfo. The pointer must be non-null and point
-    /// to a full record of at least 664 bytes, since the last field read ends at offset 664.
+    /// to a full record of at least 672 bytes, the size of the marshalled DeviceInfo.
     /// </summary>
     public static unsafe DeviceInfo TVInfoToDeviceInfo(TVInfo* tv)
     {
       DeviceInfo devInfo;
 
       IntPtr numPtr = new IntPtr((void*) tv);
-      // The marshalled copy fills only the leading fields; the fields set below are read directly
-      // from fixed byte offsets and overwrite whatever marshalling put there.
+      // The marshalled copy fills every field; the fields set below are read again directly
+      // from their fixed byte offsets.
       devInfo = (DeviceInfo) Marshal.PtrToStructure(numPtr, typeof (DeviceInfo));
       
       devInfo.DeviceType         = *(int*) ((byte*) tv + 660);
