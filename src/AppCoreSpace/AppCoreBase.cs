@@ -1,14 +1,6 @@
 using System;
-using AppCoreSpace;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
-using System.Security;
-using System.Xml.Serialization;
-using Microsoft.Win32;
 
 namespace AppCoreSpace
 {
@@ -85,12 +77,9 @@ namespace AppCoreSpace
     /// </summary>
     public static unsafe DeviceInfo TVInfoToDeviceInfo(TVInfo* tv)
     {
-      DeviceInfo devInfo;
-
-      IntPtr numPtr = new IntPtr((void*) tv);
       // The marshalled copy fills every field; the fields set below are read again directly
       // from their fixed byte offsets.
-      devInfo = (DeviceInfo) Marshal.PtrToStructure(numPtr, typeof (DeviceInfo));
+      DeviceInfo devInfo = (DeviceInfo) Marshal.PtrToStructure((IntPtr) tv, typeof (DeviceInfo));
       
       devInfo.DeviceType         = *(int*) ((byte*) tv + 660);
       // Single-byte flags: any non-zero byte counts as true.
@@ -120,22 +109,22 @@ namespace AppCoreSpace
     /// </summary>
     static public event DiscoveryEventHandler UPnPDeviceDiscovered;
     
-    static protected void raise_UPnPDeviceDiscovered(DiscoveryEventArgs param0)
+    static protected void raise_UPnPDeviceDiscovered(DiscoveryEventArgs e)
     {
       // Copying the static event to a local first means a handler removed on another thread
       // between the null check and the call cannot cause a null invocation.
       DiscoveryEventHandler handler = UPnPDeviceDiscovered;
-      if ((System.Delegate) handler != (System.Delegate) null)
-        handler(param0);
+      if (handler != null)
+        handler(e);
     }
 
     static public event DiscoveryEventHandler UPnPDeviceUndiscovered;
     
-    static protected void raise_UPnPDeviceUndiscovered(DiscoveryEventArgs param0)
+    static protected void raise_UPnPDeviceUndiscovered(DiscoveryEventArgs e)
     {
       DiscoveryEventHandler handler = UPnPDeviceUndiscovered;
-      if ((System.Delegate) handler != (System.Delegate) null)
-        handler(param0);
+      if (handler != null)
+        handler(e);
     }
   }
 }
