@@ -177,7 +177,7 @@ namespace AppCoreSpace
         /// bypassing its handlers.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // True only from the public Dispose; false means the finalizer thread is running,
             // where managed objects may already be gone, so only native state is released.

@@ -33,7 +33,6 @@ namespace ModuleSupport
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can run during shutdown without needing
                 // JIT compilation then.
@@ -69,5 +68,5 @@ namespace ModuleSupport
                     handler(source, arguments);
             }
         }
-    };
+    }
 }

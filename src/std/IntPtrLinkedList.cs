@@ -25,5 +25,5 @@ namespace std
             // Passing true releases the storage rather than only clearing it.
             NativeModule.ResetStorage(target, true, 0u);
         }
-    };
+    }
 }
